@@ -1,0 +1,146 @@
+using System;
+using System.Net;
+using System.IO;
+using Microsoft.VisualBasic.CompilerServices;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+
+namespace SeldaLin
+{
+    public class LPIAddressLocator
+    {
+        /// <summary>
+        /// Returns false when no exact single address is found, true when the status is not 200, or
+        /// a string array of coordinates on an exact match.
+        /// </summary>
+        public object  LocateAddress(string houseNumber, string roadName, string roadType,string suburbName, string postCode, string crsProjection = "EPSG%3A4326")
+    {
+            // The default projection is already percent-encoded, so it is appended to the query
+            // unchanged.
+            string url = "http://maps.six.nsw.gov.au/services/public/Address_Location?houseNumber="+houseNumber+"&roadName="+roadName+"&roadType="+roadType+"&suburb="+suburbName+"&postCode="+postCode+"&projection="+crsProjection;
+            WebRequest request = WebRequest.Create(url);
+
+            // If required by the server, set the credentials.
+            request.Credentials = CredentialCache.DefaultCredentials;
+
+            // Get the response.
+            WebResponse response = request.GetResponse();
+
+                int result = (int)((HttpWebResponse)response).StatusCode;
+
+                if (result == 200) 
+                {
+                    // Get the stream containing content returned by the server.
+                    // The using block ensures the stream is automatically closed.
+                    using (Stream dataStream = response.GetResponseStream())
+                    {
+                        // Open the stream using a StreamReader for easy access.
+                        StreamReader reader = new StreamReader(dataStream);
+                        // Read the content.
+                        string responseFromServer = reader.ReadToEnd();                        
+
+                        // Parse the JSON object
+                        JObject loacatorResponse =(JObject) JsonConvert.DeserializeObject(responseFromServer);                        
+
+                        // addressResult must exist in the reply; indexing a missing key yields
+                        // null and the chained lookups throw.
+                        string errMsg =loacatorResponse["addressResult"]["errMsg"].ToString();
+                        // numRecs arrives as JSON and is converted through its string form; a
+                        // missing field throws before the switch.
+                        int recordsFound =Conversions.ToInteger( loacatorResponse["addressResult"]["numRecs"].ToString());
+                        JToken searchMethod = loacatorResponse["addressResult"]["searchMethod"];
+
+               
+                        // Only a single record can yield coordinates; zero or several records
+                        // return false.
+                        switch(recordsFound)
+                            {
+                            case 0:
+                                return false;
+                            case 1:
+                                // Input Parameters Found
+                                // Find expected values
+                                JArray methodDescriptions = (JArray)searchMethod["methodDescriptions"];
+                                // Each stage must find its description for the next to run; a
+                                // missing description at any stage returns false.
+                                bool searchFound = JArraySearch(ref methodDescriptions, "Input parameters matched");
+                                // JArraySearch takes the array by ref, so the result is written
+                                // back to keep the token in the response tree.
+                                searchMethod["methodDescriptions"] = methodDescriptions;
+                                if (searchFound) {
+                                    // Continue - Single Address Returned
+                                    // Find expected values
+                                    methodDescriptions = (JArray)searchMethod["methodDescriptions"];
+                                    searchFound = JArraySearch(ref methodDescriptions, "Address Returned");
+                                    searchMethod["methodDescriptions"] = methodDescriptions;
+                                    if (searchFound) {
+                                        // Find expected values
+                                        methodDescriptions = (JArray)searchMethod["methodDescriptions"];
+                                        // The service reports this description when it substitutes
+                                        // a nearby house number, so its presence means the point
+                                        // is not for the requested address.
+                                        searchFound = JArraySearch(ref methodDescriptions, "Closest house number found");
+                                        searchMethod["methodDescriptions"] = methodDescriptions;
+                                        if (searchFound) {
+                                            // Not an exact match
+                                            return false;
+                                        }
+                                        else {
+                                            // Exact match - return the address point
+                                            return new[] { loacatorResponse["addressResult"]["addresses"][0]["addressPoint"]["centreY"].ToString(), loacatorResponse["addressResult"]["addresses"][0]["addressPoint"]["centreY"].ToString() };
+                                        }
+                                    }
+                                    else {
+                                        return false;
+                                    }
+
+                                }
+                                else {
+                                    return false;
+                                }
+                               
+                         
+                            default:
+                                // Too many results
+                                return false;
+                            }
+                   
+                    }
+                }
+                else {
+                // The response is closed here only; the 200 path returns from inside the using
+                // block.
+                response.Close();
+                return true;
+            }
+
+        }
+
+        // Private Functions
+        static private bool JArraySearch(ref JArray targetArray, string searchVal)
+        {
+
+            // An empty array leaves this false.
+            bool searchFound = false;
+            var arrValue = targetArray.Children();
+            foreach (JValue testVal in arrValue)
+            {
+              
+                // The match is whole-string and case-sensitive against the token's text.
+                if (testVal.ToString() == searchVal)
+                {
+                    searchFound = true;
+                    break;
+                    
+                }
+                else
+                {
+                    searchFound = false;
+                }
+
+            }
+            return searchFound;
+        }
+    }
+}
