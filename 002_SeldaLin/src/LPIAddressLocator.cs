@@ -88,7 +88,7 @@ namespace SeldaLin
                                         }
                                         else {
                                             // Exact match - return the address point
-                                            return new[] { loacatorResponse["addressResult"]["addresses"][0]["addressPoint"]["centreY"].ToString(), loacatorResponse["addressResult"]["addresses"][0]["addressPoint"]["centreY"].ToString() };
+                                            return new[] { loacatorResponse["addressResult"]["addresses"][0]["addressPoint"]["centreY"].ToString(), loacatorResponse["addressResult"]["addresses"][0]["addressPoint"]["centreX"].ToString() };
                                         }
                                     }
                                     else {
