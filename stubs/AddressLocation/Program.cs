@@ -54,10 +54,11 @@ namespace AddressLocation
                 return Reply("No road found for the given address", new JArray(), rows, false);
 
             var descriptions = new JArray();
-            if (rows.Any(row => Fits(row[4], query["postCode"], true)))
+            var inPostCode = rows.Where(row => Fits(row[4], query["postCode"], true)).ToArray();
+            if (inPostCode.Length > 0)
             {
                 descriptions.Add("Input parameters matched");
-                rows = rows.Where(row => Fits(row[4], query["postCode"], true)).ToArray();
+                rows = inPostCode;
             }
             descriptions.Add("Address Returned");
             var found = rows.Where(row => row[0] == query["houseNumber"]).ToArray();
