@@ -75,7 +75,9 @@ public class LocateTests : IDisposable
     public void LocateAsksForTheProjectionSet()
     {
         LPIAddressing.CRSProjection = "EPSG%3A3857";
-        Assert.True(LPIAddressing.Locate("10", "GEORGE", "STREET", "PARRAMATTA", "2150"));
+        bool found = false;
+        Assert.Empty(Boxes(() => found = LPIAddressing.Locate("10", "GEORGE", "STREET", "PARRAMATTA", "2150")));
+        Assert.True(found);
         Assert.Equal(-4004202.39, (double)(decimal)LPIAddressing.Latitude, 2);
         Assert.Equal(16809621.60, (double)(decimal)LPIAddressing.Longitude, 2);
     }
