@@ -96,6 +96,16 @@ public class LocateTests : IDisposable
     }
 
     [Fact]
+    public void AServerErrorIsReportedNotThrown() // the stand-in answers 500 to a house number with a letter
+    {
+        bool found = true;
+        Assert.Equal(new[] { "Addressing Error: Addressing Server Error" },
+            Boxes(() => found = LPIAddressing.Locate("12A", "GEORGE", "STREET", "SYDNEY", "2000")));
+        Assert.False(found);
+        Assert.Equal(true, new LPIAddressLocator().LocateAddress("12A", "GEORGE", "STREET", "SYDNEY", "2000"));
+    }
+
+    [Fact]
     public void LocateAddressReturnsLatitudeThenLongitude()
     {
         Assert.Equal(new[] { "-32.9283", "151.7769" }, (string[])new LPIAddressLocator().LocateAddress("5", "HUNTER", "STREET", "NEWCASTLE", "2300"));

@@ -19,10 +19,18 @@ namespace SOLVOFEN
         public static bool Locate(string houseNumber, string roadName, string roadType, string suburbName, string postCode)
         {
             bool Result = false;
-            string URL = "http://maps.six.nsw.gov.au/services/public/Address_Location?" + "houseNumber=" + houseNumber + "&" + "roadName=" + roadName + "&" + "roadType=" + roadType + "&" + "suburb=" + suburbName + "&" + "postCode=" + postCode + "&projection=" + CRSProjection;
+            string URL = "http://maps.six.nsw.gov.au/services/public/Address_Location?" + "houseNumber=" + Uri.EscapeDataString(houseNumber) + "&" + "roadName=" + Uri.EscapeDataString(roadName) + "&" + "roadType=" + Uri.EscapeDataString(roadType) + "&" + "suburb=" + Uri.EscapeDataString(suburbName) + "&" + "postCode=" + Uri.EscapeDataString(postCode) + "&projection=" + CRSProjection;
             WebRequest request = WebRequest.Create(URL);
             request.Credentials = CredentialCache.DefaultCredentials;
-            WebResponse response = request.GetResponse();
+            WebResponse response;
+            try
+            {
+                response = request.GetResponse();
+            }
+            catch (WebException ex) when (ex.Response != null)
+            {
+                response = ex.Response;
+            }
             if (((HttpWebResponse)response).StatusCode == HttpStatusCode.OK)
             {
                 using (var datastream = response.GetResponseStream())

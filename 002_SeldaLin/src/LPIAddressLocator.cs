@@ -18,14 +18,23 @@ namespace SeldaLin
     {
             // The default projection is already percent-encoded, so it is appended to the query
             // unchanged.
-            string url = "http://maps.six.nsw.gov.au/services/public/Address_Location?houseNumber="+houseNumber+"&roadName="+roadName+"&roadType="+roadType+"&suburb="+suburbName+"&postCode="+postCode+"&projection="+crsProjection;
+            string url = "http://maps.six.nsw.gov.au/services/public/Address_Location?houseNumber="+Uri.EscapeDataString(houseNumber)+"&roadName="+Uri.EscapeDataString(roadName)+"&roadType="+Uri.EscapeDataString(roadType)+"&suburb="+Uri.EscapeDataString(suburbName)+"&postCode="+Uri.EscapeDataString(postCode)+"&projection="+crsProjection;
             WebRequest request = WebRequest.Create(url);
 
             // If required by the server, set the credentials.
             request.Credentials = CredentialCache.DefaultCredentials;
 
             // Get the response.
-            WebResponse response = request.GetResponse();
+            WebResponse response;
+            try
+            {
+                response = request.GetResponse();
+            }
+            catch (WebException ex) when (ex.Response != null)
+            {
+                // A status other than 200 arrives as an exception that carries the response.
+                response = ex.Response;
+            }
 
                 int result = (int)((HttpWebResponse)response).StatusCode;
 

@@ -31,8 +31,18 @@ namespace AddressLocation
                 while (true)
                 {
                     var context = listener.GetContext();
-                    byte[] body = Encoding.UTF8.GetBytes(Answer(table, context.Request.QueryString).ToString());
-                    context.Response.ContentType = "application/json";
+                    byte[] body;
+                    try
+                    {
+                        body = Encoding.UTF8.GetBytes(Answer(table, context.Request.QueryString).ToString());
+                        context.Response.ContentType = "application/json";
+                    }
+                    catch (Exception e)
+                    {
+                        // A request it can't answer, such as a house number with a letter, is a server error.
+                        body = Encoding.UTF8.GetBytes(e.Message);
+                        context.Response.StatusCode = 500;
+                    }
                     context.Response.OutputStream.Write(body, 0, body.Length);
                     context.Response.Close();
                 }
