@@ -19,7 +19,7 @@ namespace SOLVOFEN
         public static bool Locate(string houseNumber, string roadName, string roadType, string suburbName, string postCode)
         {
             bool Result = false;
-            string URL = "http://maps.six.nsw.gov.au/services/public/Address_Location?" + "houseNumber=" + Uri.EscapeDataString(houseNumber) + "&" + "roadName=" + Uri.EscapeDataString(roadName) + "&" + "roadType=" + Uri.EscapeDataString(roadType) + "&" + "suburb=" + Uri.EscapeDataString(suburbName) + "&" + "postCode=" + Uri.EscapeDataString(postCode) + "&projection=" + CRSProjection;
+            string URL = "http://maps.six.nsw.gov.au/services/public/Address_Location?houseNumber=" + Uri.EscapeDataString(houseNumber) + "&roadName=" + Uri.EscapeDataString(roadName) + "&roadType=" + Uri.EscapeDataString(roadType) + "&suburb=" + Uri.EscapeDataString(suburbName) + "&postCode=" + Uri.EscapeDataString(postCode) + "&projection=" + CRSProjection;
             WebRequest request = WebRequest.Create(URL);
             request.Credentials = CredentialCache.DefaultCredentials;
             WebResponse response;
@@ -44,16 +44,16 @@ namespace SOLVOFEN
                     if (errMsg is null)
                     {
                         JObject searchObject = (JObject)searchMethod;
-                        if (Conversions.ToBoolean(hasResult("Address Returned", ref searchObject)))
+                        if (hasResult("Address Returned", searchObject))
                         {
                             if (numRecs == 1)
                             {
                                 var addresses = jsonData.SelectToken("addressResult").SelectToken("addresses");
-                                if (Operators.ConditionalCompareObjectEqual(hasResult("Input parameters matched", ref searchObject), true, false))
+                                if (hasResult("Input parameters matched", searchObject))
                                 {
-                                    if (HighAccuracy == true)
+                                    if (HighAccuracy)
                                     {
-                                        if (Operators.ConditionalCompareObjectEqual(hasResult("Closest house number found", ref searchObject), false, false))
+                                        if (!hasResult("Closest house number found", searchObject))
                                         {
                                             Lat = Conversions.ToDecimal(addresses[0].SelectToken("addressPoint").SelectToken("centreY").ToString());
                                             Lng = Conversions.ToDecimal(addresses[0].SelectToken("addressPoint").SelectToken("centreX").ToString());
@@ -67,7 +67,7 @@ namespace SOLVOFEN
                                     }
                                     else
                                     {
-                                        if (Operators.ConditionalCompareObjectEqual(hasResult("Closest house number found", ref searchObject), true, false))
+                                        if (hasResult("Closest house number found", searchObject))
                                         {
                                             Interaction.MsgBox("Closest house number found", MsgBoxStyle.Information, "Closest Address Matched");
                                             Lat = Conversions.ToDecimal(addresses[0].SelectToken("addressPoint").SelectToken("centreY").ToString());
@@ -126,7 +126,7 @@ namespace SOLVOFEN
             }
         }
 
-        private static object hasResult(string needle, ref JObject haystack)
+        private static bool hasResult(string needle, JObject haystack)
         {
             bool Result = false;
             if (haystack.SelectToken("methodDescriptions") is JArray)
