@@ -36,9 +36,7 @@ namespace SeldaLin
                 response = ex.Response;
             }
 
-                int result = (int)((HttpWebResponse)response).StatusCode;
-
-                if (result == 200) 
+                if (((HttpWebResponse)response).StatusCode == HttpStatusCode.OK)
                 {
                     // Get the stream containing content returned by the server.
                     // The using block ensures the stream is automatically closed.
@@ -50,15 +48,15 @@ namespace SeldaLin
                         string responseFromServer = reader.ReadToEnd();                        
 
                         // Parse the JSON object
-                        JObject loacatorResponse =(JObject) JsonConvert.DeserializeObject(responseFromServer);                        
+                        JObject locatorResponse =(JObject) JsonConvert.DeserializeObject(responseFromServer);                        
 
                         // addressResult must exist in the reply; indexing a missing key yields
                         // null and the chained lookups throw.
-                        string errMsg =loacatorResponse["addressResult"]["errMsg"].ToString();
+                        string errMsg =locatorResponse["addressResult"]["errMsg"].ToString();
                         // numRecs arrives as JSON and is converted through its string form; a
                         // missing field throws before the switch.
-                        int recordsFound =Conversions.ToInteger( loacatorResponse["addressResult"]["numRecs"].ToString());
-                        JToken searchMethod = loacatorResponse["addressResult"]["searchMethod"];
+                        int recordsFound =Conversions.ToInteger( locatorResponse["addressResult"]["numRecs"].ToString());
+                        JToken searchMethod = locatorResponse["addressResult"]["searchMethod"];
 
                
                         // Only a single record can yield coordinates; zero or several records
@@ -97,7 +95,7 @@ namespace SeldaLin
                                         }
                                         else {
                                             // Exact match - return the address point
-                                            return new[] { loacatorResponse["addressResult"]["addresses"][0]["addressPoint"]["centreY"].ToString(), loacatorResponse["addressResult"]["addresses"][0]["addressPoint"]["centreX"].ToString() };
+                                            return new[] { locatorResponse["addressResult"]["addresses"][0]["addressPoint"]["centreY"].ToString(), locatorResponse["addressResult"]["addresses"][0]["addressPoint"]["centreX"].ToString() };
                                         }
                                     }
                                     else {
