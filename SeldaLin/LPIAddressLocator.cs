@@ -71,24 +71,17 @@ namespace SeldaLin
                                 JArray methodDescriptions = (JArray)searchMethod["methodDescriptions"];
                                 // Each stage must find its description for the next to run; a
                                 // missing description at any stage returns false.
-                                bool searchFound = JArraySearch(ref methodDescriptions, "Input parameters matched");
-                                // JArraySearch takes the array by ref, so the result is written
-                                // back to keep the token in the response tree.
-                                searchMethod["methodDescriptions"] = methodDescriptions;
+                                bool searchFound = JArraySearch(methodDescriptions, "Input parameters matched");
                                 if (searchFound) {
                                     // Continue - Single Address Returned
                                     // Find expected values
-                                    methodDescriptions = (JArray)searchMethod["methodDescriptions"];
-                                    searchFound = JArraySearch(ref methodDescriptions, "Address Returned");
-                                    searchMethod["methodDescriptions"] = methodDescriptions;
+                                    searchFound = JArraySearch(methodDescriptions, "Address Returned");
                                     if (searchFound) {
                                         // Find expected values
-                                        methodDescriptions = (JArray)searchMethod["methodDescriptions"];
                                         // The service reports this description when it substitutes
                                         // a nearby house number, so its presence means the point
                                         // is not for the requested address.
-                                        searchFound = JArraySearch(ref methodDescriptions, "Closest house number found");
-                                        searchMethod["methodDescriptions"] = methodDescriptions;
+                                        searchFound = JArraySearch(methodDescriptions, "Closest house number found");
                                         if (searchFound) {
                                             // Not an exact match
                                             return false;
@@ -125,7 +118,7 @@ namespace SeldaLin
         }
 
         // Private Functions
-        static private bool JArraySearch(ref JArray targetArray, string searchVal)
+        static private bool JArraySearch(JArray targetArray, string searchVal)
         {
 
             // An empty array leaves this false.
